@@ -8,7 +8,7 @@ namespace BrameTra;
 /// <summary>Busca e instala atualizações a partir do site de download do editor.</summary>
 static class Atualizador
 {
-    private const string UrlVersao = "https://welnovik.example/opencut/download/versao.json";
+    private static string UrlVersao => Environment.GetEnvironmentVariable("BRAMETRA_URL_VERSAO") ?? "https://welnovik.example/opencut/download/versao.json";
 
     public record Info(string Versao, string Arquivo, string? Sha256);
 
