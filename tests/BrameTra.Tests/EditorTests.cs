@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Reflection;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace BrameTra.Tests;
@@ -7,7 +8,7 @@ namespace BrameTra.Tests;
 public class EditorTests
 {
     [Fact]
-    public void AbreOEditorEFechaOServidor()
+    public void AbreOEditorUsaExibirEFechaOServidor()
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var form = new MainForm();
@@ -26,12 +27,26 @@ public class EditorTests
                 Thread.Sleep(20);
             }
             Assert.False(aviso.Visible, aviso.Text);
+
+            // Exibir: o zoom fica entre 0.5 e 3.0; tela cheia tira a borda e o menu, e volta
+            var web = form.Controls.OfType<WebView2>().Single();
+            for (var i = 0; i < 30; i++) Item(form, "Aumentar zoom").PerformClick();
+            Assert.Equal(3.0, web.ZoomFactor);
+            for (var i = 0; i < 30; i++) Item(form, "Diminuir zoom").PerformClick();
+            Assert.Equal(0.5, web.ZoomFactor);
+            Item(form, "Tela cheia").PerformClick();
+            Assert.Equal((FormBorderStyle.None, false), (form.FormBorderStyle, form.MainMenuStrip!.Visible));
+            Item(form, "Tela cheia").PerformClick();
+            Assert.Equal((FormBorderStyle.Sizable, true), (form.FormBorderStyle, form.MainMenuStrip.Visible));
         }
         finally { form.Close(); }
 
         using var http = new HttpClient();
         Assert.ThrowsAny<Exception>(() => http.GetAsync(servidor.Url + "api/health").GetAwaiter().GetResult());
     }
+
+    private static ToolStripMenuItem Item(Form form, string texto) => form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>()
+        .SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).Single(i => i.Text == texto);
 
     [Fact]
     public void MaiorComparaVersoes()
