@@ -28,6 +28,8 @@ static class Atualizador
     {
         if (!info.Arquivo.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             throw new Exception("arquivo de atualização inválido");
+        if (string.IsNullOrEmpty(info.Sha256))
+            throw new Exception("a atualização não informa o SHA-256 do instalador");
 
         var destino = Path.Combine(Path.GetTempPath(), info.Arquivo);
         var parcial = destino + ".parcial";

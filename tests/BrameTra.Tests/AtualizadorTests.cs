@@ -53,7 +53,7 @@ public class AtualizadorTests
     }
 
     [Fact]
-    public async Task RecusaShaErradoEArquivoQueNaoEExe()
+    public async Task RecusaShaErradoOuAusenteEArquivoQueNaoEExe()
     {
         var nome = "BrameTra-" + Guid.NewGuid().ToString("N") + ".exe";
         var destino = Path.Combine(Path.GetTempPath(), nome);
@@ -64,6 +64,8 @@ public class AtualizadorTests
             Assert.Contains("SHA-256", sha.Message);
             var zip = await Assert.ThrowsAsync<Exception>(() => Atualizador.AplicarAsync(info with { Arquivo = "BrameTra.zip" }, _ => { }));
             Assert.Contains("inválido", zip.Message);
+            var semSha = await Assert.ThrowsAsync<Exception>(() => Atualizador.AplicarAsync(info with { Sha256 = null }, _ => { }));
+            Assert.Contains("SHA-256", semSha.Message);
         });
         Assert.False(File.Exists(destino + ".parcial"));
         Assert.False(File.Exists(destino));
