@@ -150,6 +150,7 @@ class MainForm : Form
                 {
                     MessageBox.Show(this, "O componente de vídeo do Windows (WebView2) foi encerrado. O editor vai reabrir.", "NORVAVIA EDITOR DE VIDEOS");
                     servidor.Parar();
+                    Program.Unico?.Dispose();
                     Application.Restart();
                     Environment.Exit(0);
                 }

@@ -13,10 +13,13 @@ static class Program
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(IntPtr h, int c);
 
+    /// <summary>Trava de instância única; o MainForm a fecha antes de reiniciar o programa.</summary>
+    internal static Mutex? Unico;
+
     [STAThread]
     static void Main()
     {
-        using var unico = new Mutex(true, "Local\\BrameTraDeVideos", out bool primeira);
+        using var unico = Unico = new Mutex(true, "Local\\BrameTraDeVideos", out bool primeira);
         if (!primeira)
         {
             // já está aberto: traz a janela existente para frente
