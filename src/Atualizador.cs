@@ -56,16 +56,13 @@ static class Atualizador
             }
         }
 
-        if (!string.IsNullOrEmpty(info.Sha256))
+        string hash;
+        using (var stream = File.OpenRead(parcial))
+            hash = Convert.ToHexString(await SHA256.HashDataAsync(stream)).ToLowerInvariant();
+        if (hash != info.Sha256.ToLowerInvariant())
         {
-            string hash;
-            using (var stream = File.OpenRead(parcial))
-                hash = Convert.ToHexString(await SHA256.HashDataAsync(stream)).ToLowerInvariant();
-            if (hash != info.Sha256.ToLowerInvariant())
-            {
-                File.Delete(parcial);
-                throw new Exception("o arquivo baixado não confere (SHA-256)");
-            }
+            File.Delete(parcial);
+            throw new Exception("o arquivo baixado não confere (SHA-256)");
         }
 
         File.Move(parcial, destino, true);
