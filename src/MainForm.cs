@@ -40,8 +40,8 @@ class MainForm : Form
         aviso.BringToFront();
         aviso.Text = "Abrindo NORVAVIA EDITOR DE VIDEOS…";
 
-        Controls.Add(CriarMenu());
-        MainMenuStrip = (MenuStrip)Controls[^1];
+        MainMenuStrip = CriarMenu();
+        Controls.Add(MainMenuStrip);
 
         Shown += async (_, _) => await IniciarAsync();
         FormClosing += (_, e) =>
