@@ -11,7 +11,7 @@ class MainForm : Form
     private readonly WebView2 web;
     private readonly Label aviso;
     private readonly Servidor servidor = new();
-    private bool tela, atualizando;
+    private bool telaCheia, atualizando;
     private double zoom = 1.0;
     private FormBorderStyle bordaAntes;
     private FormWindowState estadoAntes;
@@ -101,8 +101,8 @@ class MainForm : Form
 
     private void AlternarTelaCheia()
     {
-        tela = !tela;
-        if (tela)
+        telaCheia = !telaCheia;
+        if (telaCheia)
         {
             bordaAntes = FormBorderStyle;
             estadoAntes = WindowState;
